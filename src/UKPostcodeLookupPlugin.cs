@@ -22,7 +22,7 @@ public class UKPostcodeLookupPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin
     }
     public override string GetConfigurationPageUrl()
     {
-        return $"{_webHelper.GetStoreLocation()}Admin/UKPostcodeLookup/Configure";
+        return $"{_webHelper.GetStoreLocation()}Admin/UKPostcodeLookupSettings/Configure";
     }
 
     public Task<IList<string>> GetWidgetZonesAsync()

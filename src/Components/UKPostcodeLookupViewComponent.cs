@@ -170,8 +170,8 @@ public class UKPostcodeLookupViewComponent : NopViewComponent
 
         var antiforgeryTokens = _antiforgery.GetAndStoreTokens(HttpContext);
         var defaultProvider = isAdmin ? "getAddress" : "doogal";
-        var storeLocation = Url.RouteUrl("Homepage");
-        var searchApiUrl = Url.RouteUrl("UKPL.Search");
+        var storeLocation = Url.RouteUrl("Plugin.Misc.MelveVo.UKPostcodeLookup.Find");
+        var searchApiUrl = Url.RouteUrl("Plugin.Misc.MelveVo.UKPostcodeLookup.Retrieve");
         var antiforgeryFormFieldName = antiforgeryTokens.FormFieldName;
         var antiforgeryRequestToken = antiforgeryTokens.RequestToken;
         var countryIdsList = countryIds;

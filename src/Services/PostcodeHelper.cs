@@ -62,10 +62,10 @@ public static class PostcodeHelper
     {
         return Area(postcode) switch
         {
-            "BT" => "BT",
-            "CF" => "WLS",
-            "AB" => "AB",
-            _ => "ENG",
+            "GY" => "GG",
+            "JE" => "JE",
+            "IM" => "IM",
+            _ => "GB",
         };
     }
 

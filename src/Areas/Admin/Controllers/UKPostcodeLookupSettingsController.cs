@@ -66,12 +66,12 @@ namespace MelveVo.Plugin.Misc.UKPostcodeLookup.Areas.Admin.Controllers
 
         private static string GetViewPath(string viewName)
         {
-            return "~/Plugins/MelveVo.Plugin.Misc.UKPostcodeLookup/Areas/Admin/Views/" + viewName + ".cshtml";
+            return "~/Plugins/Misc.UKPostcodeLookup/Areas/Admin/Views/" + viewName + ".cshtml";
         }
 
         private IActionResult RedirectToConfigure()
         {
-            return RedirectToAction("Configure", "Plugin", new { area = AreaNames.ADMIN });
+            return RedirectToAction("Configure");
         }
 
         private async Task<string> L(string key)
