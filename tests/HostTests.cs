@@ -88,6 +88,17 @@ public class HostTests : IClassFixture<WebApplicationFactory<Program>>
             Nop.Core.WorkContext.CurrentCustomer = customer;
         }
 
+        var settings = _host.Services.GetRequiredService<Nop.Services.Configuration.ISettingService>();
+        await settings.SaveSettingAsync(new MelveVo.Plugin.Misc.UKPostcodeLookup.UKPostcodeLookupTrialSettings { TrialStartUtc = DateTime.UtcNow.AddDays(-31) });
+        try
+        {
+            Assert.Contains("Errors.Disabled", await PostAsync("/Plugins/MelveVoUKPostcodeLookup/Find", ("postcode", "SW1A 2AA")));
+        }
+        finally
+        {
+            await settings.SaveSettingAsync(new MelveVo.Plugin.Misc.UKPostcodeLookup.UKPostcodeLookupTrialSettings { TrialStartUtc = DateTime.UtcNow });
+        }
+
         var page = await SaveAsync(("Enabled", "true"), ("ProviderId", "0"), ("IdealPostcodes_ApiKey", "ak_test_key"), ("SerialNumber", "NOT-A-SERIAL"), ("EnableOnCustomerAddresses", "true"));
         try
         {
