@@ -53,10 +53,11 @@ public class RuleTests
     [Fact]
     public void Territory_nation_and_case_follow_the_postcode_and_text()
     {
-        Assert.Equal(new[] { "GG", "JE", "IM", "GB" }, new[] { "GY1 1AA", "JE2 3AB", "IM1 1AA", "BT1 5GS" }.Select(PostcodeHelper.DependencyIso));
+        Assert.Equal(new[] { "GG", "JE", "IM", "GB", "GB" }, new[] { "GY1 1AA", "JE2 3AB", "IM1 1AA", "BT1 5GS", "CF10 1EP" }.Select(PostcodeHelper.DependencyIso));
         Assert.Equal("Northern Ireland", PostcodeHelper.NationFromPostcode("BT1 5GS"));
         Assert.Equal("", PostcodeHelper.NationFromPostcode("CF10 1EP"));
         Assert.Equal("10 Downing Street", PostcodeHelper.TitleCase("10 DOWNING STREET"));
+        Assert.Equal("12th Avenue", PostcodeHelper.TitleCase("12TH AVENUE"));
         Assert.Equal("McDonald's eBay", PostcodeHelper.TitleCase("McDonald's eBay"));
     }
 
@@ -156,5 +157,14 @@ public class RuleTests
     {
         var result = await Provider(provider, new Answer(status, body)).FindAsync(Keys, "SW1A 2AA", CancellationToken.None);
         Assert.Equal(expected, result.Status);
+    }
+
+    [Fact]
+    public async Task Loqate_find_drops_a_row_whose_description_names_another_district()
+    {
+        var body = "{\"Items\":[{\"Id\":\"a\",\"Type\":\"Address\",\"Text\":\"10 Downing Street\",\"Description\":\"London SW1A\"},"
+            + "{\"Id\":\"b\",\"Type\":\"Address\",\"Text\":\"1 Park Row\",\"Description\":\"Leeds LS1\"}]}";
+        var result = await Provider(PostcodeProvider.Loqate, new Answer(200, body)).FindAsync(Keys, "SW1A 2AA", CancellationToken.None);
+        Assert.Equal(new[] { "a" }, result.Addresses.Select(address => address.Id));
     }
 }

@@ -23,11 +23,11 @@ public class LoqateProvider : IPostcodeProvider
     private readonly UKPostcodeLookupHttpClient httpClient;
 
     /// <summary>
-    /// Matches postcode fragments among description words. Compiled once and reused
-    /// on every lookup.
+    /// Matches outward-code fragments among the compacted description words. Compiled
+    /// once and reused on every lookup.
     /// </summary>
     private static readonly Regex postcodeWord =
-        new Regex(@"^[a-z]{1,2}[0-9][a-z0-9]?[0-9][a-z]{2}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+        new Regex(@"^[A-Z]{1,2}[0-9][A-Z0-9]?$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     #endregion
 

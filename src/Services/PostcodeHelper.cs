@@ -88,7 +88,7 @@ public static class PostcodeHelper
             return value;
 
         var cased = TitleCaseInfo.ToTitleCase(value.ToLowerInvariant());
-        cased = TitleCaseNumberedPattern.Replace(cased, "${0}${1}");
+        cased = TitleCaseNumberedPattern.Replace(cased, match => match.Value.ToLowerInvariant());
         cased = McPattern.Replace(cased, "$1c");
         return cased;
     }

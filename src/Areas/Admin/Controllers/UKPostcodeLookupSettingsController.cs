@@ -267,8 +267,8 @@ namespace MelveVo.Plugin.Misc.UKPostcodeLookup.Areas.Admin.Controllers
                 var input = PostcodeHelper.Clean(postcode).ToUpperInvariant();
                 if (input.Length == 0 || input.Length > 10)
                 {
-                    var entered = await L("enteredkey");
-                    return Json(new { success = false, message = entered });
+                    var invalid = await L("invalidpostcode");
+                    return Json(new { success = false, message = invalid });
                 }
 
                 if (PostcodeHelper.TryNormalize(input, out var normalized))
