@@ -1,13 +1,10 @@
 namespace MelveVo.Plugin.Misc.UKPostcodeLookup.Domain;
 
-/// <summary>Outcome of a lookup; Success, OK and Ok name one value, as do NotFound and NoAddress.</summary>
+/// <summary>Outcome of a lookup.</summary>
 public enum LookupStatus
 {
     Success = 0,
-    OK = Success,
-    Ok = Success,
     NotFound = 1,
-    NoAddress = NotFound,
     InvalidPostcode = 2,
     RateLimited = 3,
     Disabled = 4,

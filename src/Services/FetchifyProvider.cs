@@ -166,7 +166,7 @@ namespace MelveVo.Plugin.Misc.UKPostcodeLookup.Services
                 });
             }
 
-            result.Status = result.Addresses.Any() ? LookupStatus.OK : LookupStatus.NotFound;
+            result.Status = result.Addresses.Any() ? LookupStatus.Success : LookupStatus.NotFound;
 
             return result;
         }

@@ -187,7 +187,7 @@ namespace MelveVo.Plugin.Misc.UKPostcodeLookup.Services
             for (int i = 0; i < result.Addresses.Count; i++)
                 result.Addresses[i].Id = i.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
-            result.Status = result.Addresses.Any() ? LookupStatus.OK : LookupStatus.NotFound;
+            result.Status = result.Addresses.Any() ? LookupStatus.Success : LookupStatus.NotFound;
 
             return result;
         }

@@ -314,7 +314,7 @@ public class LoqateProvider : IPostcodeProvider
             }
         }
 
-        result.Status = LookupStatus.Ok;
+        result.Status = LookupStatus.Success;
         result.ProviderErrorCode = null;
         result.ProviderMessage = null;
         result.Addresses = found
@@ -376,7 +376,7 @@ public class LoqateProvider : IPostcodeProvider
                            !PostcodeHelper.SameText(line, postalCode))
             .ToList();
 
-        result.Status = LookupStatus.Ok;
+        result.Status = LookupStatus.Success;
         result.Postcode = postalCode;
         result.Addresses.Add(new LookupAddress
         {

@@ -166,7 +166,7 @@ public class PostcoderProvider : IPostcodeProvider
             result.Addresses[i].Id = i.ToString(CultureInfo.InvariantCulture);
         }
 
-        result.Status = result.Addresses.Any() ? LookupStatus.Ok : LookupStatus.NoAddress;
+        result.Status = result.Addresses.Any() ? LookupStatus.Success : LookupStatus.NotFound;
         return result;
     }
 
