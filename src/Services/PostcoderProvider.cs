@@ -23,9 +23,9 @@ public class PostcoderProvider : IPostcodeProvider
         var area = PostcodeHelper.Area(postcode);
         return area switch
         {
-            var a when a == LookupConstants.CountryIsoScotland => "Scotland",
-            var a when a == LookupConstants.CountryIsoNorthernIreland => "Northern Ireland",
-            var a when a == LookupConstants.CountryIsoWales => "Wales",
+            var a when a == LookupConstants.PostcodeAreaScotland => "Scotland",
+            var a when a == LookupConstants.PostcodeAreaNorthernIreland => "Northern Ireland",
+            var a when a == LookupConstants.PostcodeAreaWales => "Wales",
             _ => "England"
         };
     }
