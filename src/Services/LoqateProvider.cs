@@ -16,7 +16,7 @@ public class LoqateProvider : IPostcodeProvider
     #region Fields
 
     // Find rows of this type are addresses; other rows are containers to expand.
-    private const string containerFilter = "Address";
+    private const string AddressType = "Address";
 
     private const string LocalityType = "Locality";
 
@@ -281,13 +281,13 @@ public class LoqateProvider : IPostcodeProvider
                 .ToList();
 
             found.AddRange(rows.Where(item =>
-                containerFilter.Equals(item.Type, StringComparison.OrdinalIgnoreCase)));
+                AddressType.Equals(item.Type, StringComparison.OrdinalIgnoreCase)));
 
             // Not every postcode comes back as its own address. Loqate puts some
             // straight into a sub-container, and then the postcode exists only as
             // a container row carrying an Id to expand.
             List<LoqateFindItem> containers = rows.Where(item =>
-                !containerFilter.Equals(item.Type, StringComparison.OrdinalIgnoreCase) &&
+                !AddressType.Equals(item.Type, StringComparison.OrdinalIgnoreCase) &&
                 !string.IsNullOrEmpty(item.Id)).ToList();
 
             bool retrievable = rows.Any(item =>
