@@ -169,54 +169,33 @@ public class UKPostcodeLookupViewComponent : NopViewComponent
         }
 
         var antiforgeryTokens = _antiforgery.GetAndStoreTokens(HttpContext);
-        var defaultProvider = isAdmin ? "getAddress" : "doogal";
-        var storeLocation = Url.RouteUrl("Plugin.Misc.MelveVo.UKPostcodeLookup.Find");
-        var searchApiUrl = Url.RouteUrl("Plugin.Misc.MelveVo.UKPostcodeLookup.Retrieve");
-        var antiforgeryFormFieldName = antiforgeryTokens.FormFieldName;
-        var antiforgeryRequestToken = antiforgeryTokens.RequestToken;
-        var countryIdsList = countryIds;
-        var dependencyCountryIdsDict = dependencyCountryIds;
-        var hideAddressFields = !isAdmin && _settings.HideAddressFields;
-        var textLabel = await GetLocalizedValueAsync("Label");
-        var textPlaceholder = await GetLocalizedValueAsync("Placeholder");
-        var textButton = await GetLocalizedValueAsync("Button");
-        var textSearching = await GetLocalizedValueAsync("Searching");
-        var textSelect = await GetLocalizedValueAsync("Select");
-        var textSelectCount = await GetLocalizedValueAsync("SelectCount");
-        var textManual = await GetLocalizedValueAsync("Manual");
-        var textInvalid = await GetLocalizedValueAsync("Invalid");
-        var textNotFound = await GetLocalizedValueAsync("NotFound");
-        var textDidYouMean = await GetLocalizedValueAsync("DidYouMean");
-        var textRateLimit = await GetLocalizedValueAsync("RateLimit");
-        var textUnavailable = await GetLocalizedValueAsync("Unavailable");
-        var textFilled = await GetLocalizedValueAsync("Filled");
 
         var configModel = new
         {
             version = 100,
-            area = defaultProvider,
-            findUrl = storeLocation,
-            retrieveUrl = searchApiUrl,
-            tokenName = antiforgeryFormFieldName,
-            token = antiforgeryRequestToken,
-            countryIds = countryIdsList,
-            dependencyCountryIds = dependencyCountryIdsDict,
-            hideFields = hideAddressFields,
+            area = isAdmin ? "getAddress" : "doogal",
+            findUrl = Url.RouteUrl("Plugin.Misc.MelveVo.UKPostcodeLookup.Find"),
+            retrieveUrl = Url.RouteUrl("Plugin.Misc.MelveVo.UKPostcodeLookup.Retrieve"),
+            tokenName = antiforgeryTokens.FormFieldName,
+            token = antiforgeryTokens.RequestToken,
+            countryIds,
+            dependencyCountryIds,
+            hideFields = !isAdmin && _settings.HideAddressFields,
             texts = new
             {
-                label = textLabel,
-                placeholder = textPlaceholder,
-                button = textButton,
-                searching = textSearching,
-                select = textSelect,
-                selectCount = textSelectCount,
-                manual = textManual,
-                invalid = textInvalid,
-                notFound = textNotFound,
-                didYouMean = textDidYouMean,
-                rateLimit = textRateLimit,
-                unavailable = textUnavailable,
-                filled = textFilled
+                label = await GetLocalizedValueAsync("Label"),
+                placeholder = await GetLocalizedValueAsync("Placeholder"),
+                button = await GetLocalizedValueAsync("Button"),
+                searching = await GetLocalizedValueAsync("Searching"),
+                select = await GetLocalizedValueAsync("Select"),
+                selectCount = await GetLocalizedValueAsync("SelectCount"),
+                manual = await GetLocalizedValueAsync("Manual"),
+                invalid = await GetLocalizedValueAsync("Invalid"),
+                notFound = await GetLocalizedValueAsync("NotFound"),
+                didYouMean = await GetLocalizedValueAsync("DidYouMean"),
+                rateLimit = await GetLocalizedValueAsync("RateLimit"),
+                unavailable = await GetLocalizedValueAsync("Unavailable"),
+                filled = await GetLocalizedValueAsync("Filled")
             }
         };
 
