@@ -79,7 +79,7 @@ public class UKPostcodeLookupHttpClient
             {
                 result.StatusCode = 0;
                 result.Body = null;
-                result.Error = $"No response within {10} seconds.";
+                result.Error = $"No response within {_httpClient.Timeout.TotalSeconds} seconds.";
                 break;
             }
 
