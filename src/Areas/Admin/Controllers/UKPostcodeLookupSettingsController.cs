@@ -303,7 +303,7 @@ namespace MelveVo.Plugin.Misc.UKPostcodeLookup.Areas.Admin.Controllers
                 {
                     message = string.Format(await L("lookupnotfound"), input);
                     if (result.Suggestions.Any())
-                        message += " " + await _localizationService.GetResourceAsync("pluginmelvevo.misc.ukpostcodelookup.tips") + " " + string.Join(", ", result.Suggestions);
+                        message += " " + await L("tips") + " " + string.Join(", ", result.Suggestions);
                 }
                 else
                 {
